@@ -41,7 +41,7 @@ namespace OpcDaBridge
             string lastError = null;
             foreach (var progId in wrappers ?? DefaultWrappers)
             {
-                var t = Type.GetTypeFromProgID(progId);
+                var t = Compat.TypeFromProgID(progId);
                 if (t == null) continue;
                 // The first ProgID that both resolves and instantiates wins; a ProgID that is not
                 // registered adds nothing to lastError.

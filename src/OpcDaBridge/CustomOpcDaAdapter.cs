@@ -62,7 +62,7 @@ public sealed class CustomOpcDaAdapter : IOpcDaAdapter
     private static object Create(Guid clsid, string host)
     {
         // A null server name activates on this machine; any other name activates on that host.
-        var type = Type.GetTypeFromCLSID(clsid, IsLocal(host) ? null! : host, throwOnError: true)!;
+        var type = Compat.TypeFromCLSID(clsid, IsLocal(host) ? null : host);
         return Activator.CreateInstance(type)!;
     }
 
@@ -124,7 +124,7 @@ public sealed class CustomOpcDaAdapter : IOpcDaAdapter
         Guid clsid;
         // Local ProgIDs resolve through the local registry. Remote hosts, or local ProgIDs not
         // found there, ask the host's OPC server list for the CLSID.
-        var type = IsLocal(host) ? Type.GetTypeFromProgID(progId, throwOnError: false) : null;
+        var type = IsLocal(host) ? Compat.TypeFromProgID(progId) : null;
         if (type != null)
         {
             clsid = type.GUID;

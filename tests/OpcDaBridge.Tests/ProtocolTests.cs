@@ -44,6 +44,15 @@ public class ProtocolTests
             Assert.Equal("{\"state\":\"disconnected\",\"generation\":0}", Reply(replies, id)["result"]!.ToJsonString());
     }
 
+    // No server class is loaded here: the custom path fails with REGDB_E_CLASSNOTREG, the
+    // Automation path with OPC_COMPONENT_MISSING, and the first failure is the answer.
+    [Fact]
+    public async Task ListServersWithNoServerAnswersTheFirstFailure()
+    {
+        var error = Reply(await Run("{\"id\":\"l\",\"method\":\"listServers\"}"), "l")["error"]!;
+        Assert.Equal(("OPC_SERVER_NOT_FOUND", "0x80040154"), ((string?)error["code"], (string?)error["hresult"]));
+    }
+
     // Input that never ends: only the shutdown request can end the run.
     private sealed class OpenInput : TextReader
     {
