@@ -4,7 +4,7 @@ using Xunit;
 
 namespace OpcDaBridge.Tests;
 
-// Jobs 2 to 13, through the program started with the stand-in OPC DA server.
+// Jobs 2 to 14, through the program started with the stand-in OPC DA server.
 public class JobTests
 {
     private const string Connect = "{\"sessionId\":\"s\",\"progId\":\"StandIn.OpcDa.1\"}";
@@ -141,5 +141,21 @@ public class JobTests
         p.Call("subscribe", "{\"sessionId\":\"s\",\"itemIds\":[\"Plant.Clock.Seconds\"]}");
         Assert.Equal("{}", p.Call("shutdown").ToJsonString());
         Assert.True(p.Exited(10000));
+    }
+
+    [Fact]
+    public void AutomationWrapperServesWhenTheCustomInterfacesCannot()
+    {
+        using var p = new StandInProcess(customOff: true);
+        Assert.Equal("{\"servers\":[\"StandIn.OpcDa.1\",\"StandIn.OpcDa.Flat.1\"],\"wrapper\":\"OPC.Automation.1\"}", p.Call("listServers").ToJsonString());
+        Assert.Equal("OPC.Automation.1", (string?)p.Call("connect", Connect)["wrapper"]);
+        Assert.Equal(new[] { "Plant", "Server" }, p.Call("browse", "{\"sessionId\":\"s\"}")["items"]!.AsArray().Select(i => (string?)i!["itemId"]));
+        var clock = p.Call("browse", "{\"sessionId\":\"s\",\"parentId\":\"Plant.Clock\"}")["items"]!.AsArray().Single()!;
+        Assert.Equal("{\"itemId\":\"Plant.Clock.Seconds\",\"displayName\":\"Seconds\",\"hasChildren\":false}", clock.ToJsonString());
+        var samples = p.Call("read", Ids("Plant.Line1.Temperature", "No.Such"))["samples"]!;
+        Assert.Equal(21.25, (double)Sample(samples, "Plant.Line1.Temperature")["value"]!);
+        Assert.Equal("OPC_ITEM_NOT_FOUND", (string?)Sample(samples, "No.Such")["error"]!["code"]);
+        Assert.Equal("OPC_NOT_SUPPORTED", (string?)p.Send("write", "{\"sessionId\":\"s\",\"items\":[{\"itemId\":\"Plant.Line1.Count\",\"value\":1}]}")["error"]!["code"]);
+        Assert.Equal("OPC_NOT_SUPPORTED", (string?)p.Send("subscribe", Ids("Plant.Line1.Count"))["error"]!["code"]);
     }
 }
