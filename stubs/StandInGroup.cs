@@ -20,8 +20,7 @@ public sealed class StandInGroup : IOPCItemMgt, IOPCSyncIO, IConnectionPointCont
     {
         public AddressSpace.Item Item = null!;
         public int ClientHandle;
-        public bool Sent;
-        public object? SentValue;
+        public object? SentValue;   // null until first sent: item values are never null
     }
 
     private readonly StandInServerBase server;
@@ -44,6 +43,11 @@ public sealed class StandInGroup : IOPCItemMgt, IOPCSyncIO, IConnectionPointCont
 
     [DllImport("oleaut32.dll")]
     private static extern int VariantClear(IntPtr pvarg);
+
+    private Member? Find(int hServer)
+    {
+        lock (members) return members.TryGetValue(hServer, out var m) ? m : null;
+    }
 
     private static IntPtr Alloc(int bytes)
     {
@@ -97,8 +101,7 @@ public sealed class StandInGroup : IOPCItemMgt, IOPCSyncIO, IConnectionPointCont
         ppErrors = Alloc(dwCount * 4);
         for (var i = 0; i < dwCount; i++)
         {
-            Member? m;
-            lock (members) members.TryGetValue(phServer[i], out m);
+            var m = Find(phServer[i]);
             if (m == null) { Marshal.WriteInt32(ppErrors, 4 * i, AddressSpace.OPC_E_INVALIDHANDLE); continue; }
             var (value, time) = AddressSpace.Read(m.Item);
             var state = ppItemValues + i * stateSize;
@@ -116,8 +119,7 @@ public sealed class StandInGroup : IOPCItemMgt, IOPCSyncIO, IConnectionPointCont
         string? shutdownReason = null;
         for (var i = 0; i < dwCount; i++)
         {
-            Member? m;
-            lock (members) members.TryGetValue(phServer[i], out m);
+            var m = Find(phServer[i]);
             var hr = m == null ? AddressSpace.OPC_E_INVALIDHANDLE
                 : AddressSpace.Write(m.Item, Marshal.GetObjectForNativeVariant(pItemValues + i * VariantSize));
             Marshal.WriteInt32(ppErrors, 4 * i, hr);
@@ -150,8 +152,7 @@ public sealed class StandInGroup : IOPCItemMgt, IOPCSyncIO, IConnectionPointCont
                 foreach (var m in members.Values)
                 {
                     var (value, time) = AddressSpace.Read(m.Item);
-                    if (m.Sent && Equals(value, m.SentValue)) continue;
-                    m.Sent = true;
+                    if (Equals(value, m.SentValue)) continue;
                     m.SentValue = value;
                     changed.Add((m, value, time));
                 }

@@ -189,14 +189,9 @@ public abstract class StandInServerBase : IOPCServer, IOPCCommon, IOPCBrowseServ
             return n == celt ? AddressSpace.S_OK : AddressSpace.S_FALSE;
         }
 
-        public int Skip(int celt)
-        {
-            next = Math.Min(names.Count, next + celt);
-            return next < names.Count ? AddressSpace.S_OK : AddressSpace.S_FALSE;
-        }
-
-        public void Reset() => next = 0;
-        public void Clone(out IEnumString ppenum) => ppenum = new StringEnumerator(names) { next = next };
+        public int Skip(int celt) => throw new NotImplementedException();
+        public void Reset() => throw new NotImplementedException();
+        public void Clone(out IEnumString ppenum) => throw new NotImplementedException();
     }
 }
 
