@@ -56,7 +56,8 @@ namespace OpcDaBridge
         public string[] ListServers(string host)
         {
             var arr = (Array)server.GetOPCServers(host);
-            var list = new List<string>();
+            // Names are sorted and deduplicated ignoring case, as on the custom path.
+            var list = new SortedSet<string>(StringComparer.OrdinalIgnoreCase);
             // The bounds are read from the returned array and not assumed to start at 0.
             for (int i = arr.GetLowerBound(0); i <= arr.GetUpperBound(0); i++)
                 list.Add(Convert.ToString(arr.GetValue(i)));

@@ -641,7 +641,7 @@ public static class ComErrors
         {
             0x80040154 or 0x800401F3 => "OPC_SERVER_NOT_FOUND",
             0x80010108 or 0x800706BA or 0x800706BE or 0x800706BF => "OPC_DISCONNECTED",
-            0x80010114 or 0x80070005 or 0xC0040006 => "OPC_ACCESS_DENIED",
+            0x8001011B or 0x80070005 or 0xC0040006 => "OPC_ACCESS_DENIED",
             0xC0040007 or 0xC0040008 or 0xC004000A => "OPC_ITEM_NOT_FOUND",
             0xC0040004 or 0xC004000B => "OPC_BAD_VALUE",
             _ => fallback,

@@ -88,6 +88,8 @@ public class RuleTests
         Assert.Equal("OPC_SERVER_NOT_FOUND", Map(0x800401F3).Code);
         Assert.Equal("OPC_DISCONNECTED", Map(0x800706BA).Code);
         Assert.Equal("OPC_ACCESS_DENIED", Map(0xC0040006).Code);
+        // RPC_E_ACCESS_DENIED is access denied; RPC_E_INVALID_OBJECT (a vanished object) is not.
+        Assert.Equal(("OPC_ACCESS_DENIED", "FALLBACK"), (Map(0x8001011B).Code, Map(0x80010114).Code));
         Assert.Equal("OPC_ITEM_NOT_FOUND", Map(0xC0040007).Code);
         Assert.Equal("OPC_BAD_VALUE", Map(0xC0040004).Code);
         var other = Map(0x80004005);
