@@ -58,7 +58,7 @@ public sealed class Bridge
         try
         {
             // A line equal to this marker is answered as an over-long-line protocol error.
-            if (line == "\0too-long") throw OpcException.Protocol("line exceeds 1 MiB");
+            if (line == LineReader.TooLong) throw OpcException.Protocol("line exceeds 1 MiB");
             JsonObject obj;
             try { obj = JsonNode.Parse(line) as JsonObject ?? throw OpcException.Protocol("request must be an object"); }
             catch (System.Text.Json.JsonException) { throw OpcException.Protocol("invalid JSON"); }
@@ -82,8 +82,8 @@ public sealed class Bridge
                 var work = sta.Submit(() => Dispatch(method, p));
                 // Calls that may walk or set up a server get BrowseTimeout; all others get
                 // Timeout.
-                var bounded = method is "browse" or "connect" or "disconnect" or "shutdown";
-                var budget = bounded ? opt.BrowseTimeout : opt.Timeout;
+                var longRunning = method is "browse" or "connect" or "disconnect" or "shutdown";
+                var budget = longRunning ? opt.BrowseTimeout : opt.Timeout;
                 var t = Task.Delay(budget);
                 // On timeout the STA work keeps running and holds the queue until it returns; its
                 // result or fault is dropped.
@@ -261,7 +261,7 @@ public sealed class Bridge
     private JsonNode Browse(JsonObject p)
     {
         var s = Need(p, out _);
-        var parent = Str(p, "parentId", 1024, false);
+        var parent = Str(p, "parentId", BridgeOptions.MaxItemIdLength, false);
         var arr = new JsonArray();
         try
         {
@@ -275,12 +275,12 @@ public sealed class Bridge
     private static List<string> ItemIds(JsonObject p)
     {
         // Duplicate ids are not rejected.
-        if (p["itemIds"] is not JsonArray a || a.Count is < 1 or > 500) throw OpcException.Protocol("itemIds must be an array of 1.." + 500);
+        if (p["itemIds"] is not JsonArray a || a.Count is < 1 or > BridgeOptions.MaxReadBatch) throw OpcException.Protocol("itemIds must be an array of 1.." + BridgeOptions.MaxReadBatch);
         var ids = new List<string>();
         foreach (var n in a)
         {
-            if (n is not JsonValue v || !v.TryGetValue<string>(out var s) || s.Length is < 1 or > 1024)
-                throw OpcException.Protocol("itemId must be a string of 1.." + 1024 + " chars");
+            if (n is not JsonValue v || !v.TryGetValue<string>(out var s) || s.Length is < 1 or > BridgeOptions.MaxItemIdLength)
+                throw OpcException.Protocol("itemId must be a string of 1.." + BridgeOptions.MaxItemIdLength + " chars");
             ids.Add(s);
         }
         return ids;
@@ -381,7 +381,7 @@ public sealed class Bridge
     {
         var s = Need(p, out _);
         var ids = ItemIds(p);
-        var rate = 200;
+        var rate = BridgeOptions.DefaultUpdateRateMs;
         if (p["updateRateMs"] != null)
         {
             if (p["updateRateMs"] is not JsonValue v || !v.TryGetValue<int>(out rate) || rate is < 50 or > 60000)
@@ -415,7 +415,7 @@ public sealed class Bridge
     private JsonNode WriteItems(JsonObject p)
     {
         var s = Need(p, out var sid);
-        if (p["items"] is not JsonArray a || a.Count is < 1 or > 256) throw OpcException.Protocol("items must be an array of 1.." + 256);
+        if (p["items"] is not JsonArray a || a.Count is < 1 or > BridgeOptions.MaxWriteBatch) throw OpcException.Protocol("items must be an array of 1.." + BridgeOptions.MaxWriteBatch);
         var ids = new List<string>();
         var values = new List<JsonNode>();
 
@@ -433,7 +433,7 @@ public sealed class Bridge
         foreach (var n in a)
         {
             if (n is not JsonObject it) throw OpcException.Protocol("each item must be {itemId, value}");
-            ids.Add(Str(it, "itemId", 1024));
+            ids.Add(Str(it, "itemId", BridgeOptions.MaxItemIdLength));
             // A JSON null value counts as missing.
             values.Add(it["value"] ?? throw OpcException.Protocol("value is required"));
         }
@@ -476,7 +476,7 @@ public sealed class Bridge
         public string ServerName = "";
         public string Host = "";
         public readonly HashSet<string> Subscribed = new();
-        public int UpdateRateMs = 200;
+        public int UpdateRateMs = BridgeOptions.DefaultUpdateRateMs;
         public DateTime? DeadSince;
     }
 }
