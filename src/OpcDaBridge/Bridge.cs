@@ -186,7 +186,7 @@ public sealed class Bridge
         catch (Exception e) { a.Dispose(); throw ComErrors.Map(e, "OPC_CONNECT_FAILED"); }
         // The generation only grows, and only on success: two connects give 1 then 2, a disconnect
         // keeps 2, and the next connect gives 3.
-        generations[sessionId] = Compat.Gen(generations, sessionId) + 1;
+        generations[sessionId] = Compat.GetValueOrDefault(generations, sessionId) + 1;
         var s = new Session { Adapter = a, Generation = generations[sessionId], ServerName = progId, Host = host };
         sessions[sessionId] = s;
         Hook(sessionId, s.Generation, a);
@@ -243,7 +243,7 @@ public sealed class Bridge
         var sid = Str(p, "sessionId", 128);
         // Read before removal so the reply carries the last generation even for an id that has no
         // session.
-        var gen = Compat.Gen(generations, sid);
+        var gen = Compat.GetValueOrDefault(generations, sid);
         if (Compat.Take(sessions, sid, out var s)) s.Adapter.Dispose();
         return new JsonObject { ["state"] = "disconnected", ["generation"] = gen };
     }
@@ -252,7 +252,7 @@ public sealed class Bridge
     {
         var sid = Str(p, "sessionId", 128);
         if (!sessions.TryGetValue(sid, out var s))
-            return new JsonObject { ["state"] = "disconnected", ["generation"] = Compat.Gen(generations, sid) };
+            return new JsonObject { ["state"] = "disconnected", ["generation"] = Compat.GetValueOrDefault(generations, sid) };
         return new JsonObject { ["state"] = s.State, ["generation"] = s.Generation, ["serverName"] = s.ServerName };
     }
 

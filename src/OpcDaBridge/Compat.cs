@@ -9,7 +9,7 @@ namespace OpcDaBridge;
 // Remove(key, out value). These local extensions stand in for them.
 internal static class Compat
 {
-    public static int Gen(this Dictionary<string, int> d, string k)
+    public static int GetValueOrDefault(this Dictionary<string, int> d, string k)
         => d.TryGetValue(k, out var v) ? v : 0;
 
     /// <summary>
