@@ -309,14 +309,14 @@ namespace OpcDaBridge
                 // The range check in Coerce runs before these explicit casts, which throw outside
                 // their range. Name is the label in the error text; INT/UINT reuse the
                 // INT32/UINT32 bounds.
-                [VarType.I1] = ("INT8", -128, 127, d => (sbyte)d),
-                [VarType.UI1] = ("UINT8", decimal.Zero, 255, d => (byte)d),
-                [VarType.I2] = ("INT16", -32768, 32767, d => (short)d),
-                [VarType.UI2] = ("UINT16", decimal.Zero, 65535, d => (ushort)d),
-                [VarType.I4] = ("INT32", -2147483648L, 2147483647L, d => (int)d),
-                [VarType.INT] = ("INT32", -2147483648L, 2147483647L, d => (int)d),
-                [VarType.UI4] = ("UINT32", decimal.Zero, 4294967295L, d => (uint)d),
-                [VarType.UINT] = ("UINT32", decimal.Zero, 4294967295L, d => (uint)d),
+                [VarType.I1] = ("INT8", sbyte.MinValue, sbyte.MaxValue, d => (sbyte)d),
+                [VarType.UI1] = ("UINT8", decimal.Zero, byte.MaxValue, d => (byte)d),
+                [VarType.I2] = ("INT16", short.MinValue, short.MaxValue, d => (short)d),
+                [VarType.UI2] = ("UINT16", decimal.Zero, ushort.MaxValue, d => (ushort)d),
+                [VarType.I4] = ("INT32", int.MinValue, int.MaxValue, d => (int)d),
+                [VarType.INT] = ("INT32", int.MinValue, int.MaxValue, d => (int)d),
+                [VarType.UI4] = ("UINT32", decimal.Zero, uint.MaxValue, d => (uint)d),
+                [VarType.UINT] = ("UINT32", decimal.Zero, uint.MaxValue, d => (uint)d),
                 [VarType.I8] = ("INT64", long.MinValue, long.MaxValue, d => (long)d),
                 [VarType.UI8] = ("UINT64", decimal.Zero, ulong.MaxValue, d => (ulong)d),
             };
