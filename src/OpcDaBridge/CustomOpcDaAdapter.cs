@@ -17,15 +17,15 @@ public sealed class CustomOpcDaAdapter : IOpcDaAdapter
 {
     public const string Path = "custom";
 
-    private const int LocaleId = 0x800;          // LOCALE_SYSTEM_DEFAULT
-    private const int NsFlat = 2;                // OPC_NS_FLAT
-    private const int BrowseBranch = 1;          // OPC_BRANCH
-    private const int BrowseLeaf = 2;            // OPC_LEAF
-    private const int BrowseFlat = 3;            // OPC_FLAT
-    private const int BrowseUp = 1;              // OPC_BROWSE_UP
-    private const int BrowseDown = 2;            // OPC_BROWSE_DOWN
-    private const int BrowseTo = 3;              // OPC_BROWSE_TO
-    private const int DataSourceDevice = 2;      // OPC_DS_DEVICE
+    private const int LocaleId = Opc.LOCALE_SYSTEM_DEFAULT;
+    private const int NsFlat = Opc.OPC_NS_FLAT;
+    private const int BrowseBranch = Opc.OPC_BRANCH;
+    private const int BrowseLeaf = Opc.OPC_LEAF;
+    private const int BrowseFlat = Opc.OPC_FLAT;
+    private const int BrowseUp = Opc.OPC_BROWSE_UP;
+    private const int BrowseDown = Opc.OPC_BROWSE_DOWN;
+    private const int BrowseTo = Opc.OPC_BROWSE_TO;
+    private const int DataSourceDevice = Opc.OPC_DS_DEVICE;
 
     public event Action<string>? Faulted;
     public event Action<IReadOnlyList<RawSample>>? DataChanged;
@@ -139,16 +139,16 @@ public sealed class CustomOpcDaAdapter : IOpcDaAdapter
         server = Create(clsid, host);
         // The cast queries for IOPCServer, so an object that is not a DA server fails here rather
         // than later.
-        _ = (IOPCServer)server!;
+        _ = (IOPCServer)server;
 
         // Naming the client is optional; failure is ignored.
-        try { ((IOPCCommon)server!).SetClientName("Modbus Studio OPC DA bridge"); }
+        try { ((IOPCCommon)server).SetClientName("Modbus Studio OPC DA bridge"); }
         catch { /* optional */ }
 
         try
         {
             // Without the shutdown sink the connection is still kept; the failure is only logged.
-            shutdownCp = Advise(server!, typeof(IOPCShutdown).GUID, out shutdownCookie);
+            shutdownCp = Advise(server, typeof(IOPCShutdown).GUID, out shutdownCookie);
         }
         catch (Exception e) { Console.Error.WriteLine("custom IOPCShutdown not advised: " + e.Message); }
     }
@@ -287,9 +287,8 @@ public sealed class CustomOpcDaAdapter : IOpcDaAdapter
         if (group == null)
         {
             var iid = typeof(IOPCItemMgt).GUID;
-            int counter;
             ((IOPCServer)server!).AddGroup("bridge", 0, 1000, 1, IntPtr.Zero, IntPtr.Zero, LocaleId,
-                out hGroup, out counter, ref iid, out group);
+                out hGroup, out _, ref iid, out group);
         }
 
         var failed = new Dictionary<string, OpcException>();
@@ -444,9 +443,8 @@ public sealed class CustomOpcDaAdapter : IOpcDaAdapter
         if (subGroup == null)
         {
             var iid = typeof(IOPCItemMgt).GUID;
-            int counter;
             ((IOPCServer)server!).AddGroup("bridge-sub", 1, updateRateMs, 2, IntPtr.Zero, IntPtr.Zero,
-                LocaleId, out hSubGroup, out counter, ref iid, out subGroup);
+                LocaleId, out hSubGroup, out _, ref iid, out subGroup);
             dataCp = Advise(subGroup!, typeof(IOPCDataCallback).GUID, out dataCookie);
         }
 
