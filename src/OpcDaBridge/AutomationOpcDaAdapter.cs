@@ -2,14 +2,15 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json.Nodes;
+using OpcDaBridge.Interop;
 
 namespace OpcDaBridge
 {
     /// <summary>
-    /// Portable .NET Framework half of the adapter: the OPC Automation wrappers (OPCDAAuto.dll)
-    /// are flat COM classes and the contract says they live behind a NetFx adapter. Writes,
-    /// subscriptions and async events need the OPC DA custom interfaces (OpcRcw COM server, see
-    /// GLUE.md) and are reported as OPC_NOT_SUPPORTED here rather than faked.
+    /// Drives a server through an OPC Automation wrapper (OPCDAAuto.dll), whose flat COM classes
+    /// are called late-bound. Writes, subscriptions and async events need the OPC DA custom
+    /// interfaces (<see cref="CustomOpcDaAdapter"/>) and are reported as OPC_NOT_SUPPORTED here
+    /// rather than faked.
     /// </summary>
     public sealed class AutomationOpcDaAdapter : IOpcDaAdapter, IDisposable
     {
@@ -131,9 +132,9 @@ namespace OpcDaBridge
                         item = items.AddItem(id, ++nextHandle);
                         opcItems[id] = item;
                     }
-                    object values = null, quality = null, timestamp = null;
-                    item.Read(2, ref values, ref quality, ref timestamp);
-                    result.Add(new RawSample(id, values, Convert.ToInt32(quality),
+                    object value = null, quality = null, timestamp = null;
+                    item.Read(Opc.OPC_DS_DEVICE, ref value, ref quality, ref timestamp);
+                    result.Add(new RawSample(id, value, Convert.ToInt32(quality),
                         timestamp is DateTime dt ? dt : DateTime.UtcNow));
                 }
                 catch (Exception e)
